@@ -295,7 +295,7 @@ internal static class A11yTreeBuilder
     }
 
     /// <summary>Read a numeric value from JsonNode params; returns null if missing/invalid.</summary>
-    private static double? TryReadDouble(JsonNode? root, string key)
+    internal static double? TryReadDouble(JsonNode? root, string key)
     {
         try
         {
@@ -318,7 +318,7 @@ internal static class A11yTreeBuilder
         }
     }
 
-    private static int? TryReadInt(JsonNode? root, string key)
+    internal static int? TryReadInt(JsonNode? root, string key)
     {
         try
         {
