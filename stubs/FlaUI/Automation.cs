@@ -2,6 +2,7 @@
 // FlaUI. Its desktop is a tree of elements read from a JSON file: $WINSIDECAR_DESKTOP when set,
 // else desktop.json beside the program (stubs/desktop.json). Only the members src/ calls exist.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace FlaUI.Core
         }
 
         /// <summary>The element's node and every node below it, parents before children.</summary>
-        public static System.Collections.Generic.IEnumerable<JsonObject> Preorder(JsonObject node)
+        public static IEnumerable<JsonObject> Preorder(JsonObject node)
         {
             yield return node;
             foreach (var child in Children(node))
