@@ -629,8 +629,9 @@ internal static class A11yTreeBuilder
         try
         {
             // Attaches to the process by id and waits up to two seconds for a main window. Any
-            // failure, such as an exited process or a missing window, returns null.
-            var app = FlaUI.Core.Application.Attach(processId.Value);
+            // failure, such as an exited process or a missing window, returns null. Disposing the
+            // application releases its process handle only; the process keeps running.
+            using var app = FlaUI.Core.Application.Attach(processId.Value);
             return app.GetMainWindow(automation, TimeSpan.FromSeconds(2));
         }
         catch

@@ -193,7 +193,7 @@ internal static class InputAndScreen
 
         try
         {
-            var app = Application.Launch(startInfo);
+            using var app = Application.Launch(startInfo);
             return new JsonObject { ["pid"] = app.ProcessId };
         }
         catch (Win32Exception ex)

@@ -59,6 +59,7 @@ public static class OcrEngine
         catch (Exception ex) {
             throw new SidecarException("PROTOCOL_ERROR", "ocr: failed to decode PNG: " + ex.Message);
         }
+        using var decoded = bitmap; // frees the native image buffer on every exit below
 
         // Null only when no requested language, no profile language and no installed recognizer is
         // usable, so an unmatched request can still succeed with another language.

@@ -7,7 +7,7 @@ using FlaUI.Core.AutomationElements;
 
 namespace FlaUI.Core
 {
-    public sealed class Application
+    public sealed class Application : IDisposable
     {
         private Application(int processId) => ProcessId = processId;
 
@@ -28,5 +28,8 @@ namespace FlaUI.Core
         public Window? GetMainWindow(AutomationBase automation, TimeSpan? waitTimeout = null) =>
             automation.GetDesktop().FindAllChildren()
                 .FirstOrDefault(w => w.Properties.ProcessId.Value == ProcessId)?.AsWindow();
+
+        /// <summary>Holds no process handle, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 }

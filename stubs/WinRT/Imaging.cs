@@ -88,9 +88,11 @@ namespace Windows.Graphics.Imaging
     }
 
     /// <summary>Holds the decoded image; the stand-in OCR engine hands it to tesseract.</summary>
-    public sealed class SoftwareBitmap(Bitmap bitmap)
+    public sealed class SoftwareBitmap(Bitmap bitmap) : IDisposable
     {
         internal Bitmap Bitmap { get; } = bitmap;
+
+        public void Dispose() => Bitmap.Dispose();
     }
 
     public sealed class BitmapDecoder
