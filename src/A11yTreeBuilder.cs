@@ -68,7 +68,7 @@ internal static class A11yTreeBuilder
             throw Errors.Internal("walk UIA failed");
 
         // Milliseconds since the Unix epoch, in UTC.
-        var capturedAt = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        var capturedAt = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalMilliseconds;
 
         var scopeOut = new JsonObject { ["type"] = type };
         var procId = scope?["processId"]?.GetValue<int?>();

@@ -258,7 +258,7 @@ internal static class Program
         var now = DateTime.UtcNow;
         // Milliseconds since the Unix epoch, truncated toward zero by the cast, so 1.9 ms counts
         // as 1.
-        long tsMs = (long)(now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        long tsMs = (long)(now - DateTime.UnixEpoch).TotalMilliseconds;
         long uptimeMs = (long)(now - StartTime).TotalMilliseconds;
         return new JsonObject
         {
