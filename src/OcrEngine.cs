@@ -36,7 +36,7 @@ public static class OcrEngine
         if (string.IsNullOrEmpty(b64))
             throw new SidecarException("PROTOCOL_ERROR", "ocr.imagePngBase64 is required (base64 PNG)");
 
-        Byte[] bytes;
+        byte[] bytes;
         try { bytes = Convert.FromBase64String(b64); }
         catch (Exception ex) {
             throw new SidecarException("PROTOCOL_ERROR", "ocr.imagePngBase64 is not valid base64: " + ex.Message);
@@ -91,7 +91,7 @@ public static class OcrEngine
                 var rect = word.BoundingRect;
                 words.Add(new JsonObject
                 {
-                    ["text"] = word.Text ?? String.Empty,
+                    ["text"] = word.Text ?? string.Empty,
                     ["confidence"] = 90.0, // Windows OCR doesn't expose per-word confidence
                     ["bbox"] = new JsonObject
                     {
