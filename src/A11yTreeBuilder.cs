@@ -282,7 +282,7 @@ internal static class A11yTreeBuilder
     /// Turns a failing parent lookup into null, which ends the ancestor loop the same way reaching
     /// the root does.
     /// </summary>
-    private static AutomationElement? SafeWalkParent(FlaUI.Core.ITreeWalker walker, AutomationElement el)
+    private static AutomationElement? SafeWalkParent(ITreeWalker walker, AutomationElement el)
     {
         try
         {
@@ -584,7 +584,7 @@ internal static class A11yTreeBuilder
         return s[..MaxA11yStringLen] + "... (truncated, total=" + s.Length + " chars)";
     }
 
-    private static System.Collections.Generic.IReadOnlyList<AutomationElement> SafeGetChildren(AutomationElement el)
+    private static IReadOnlyList<AutomationElement> SafeGetChildren(AutomationElement el)
     {
         try { return el.FindAllChildren(); }
         catch { return Array.Empty<AutomationElement>(); }
